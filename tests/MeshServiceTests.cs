@@ -36,8 +36,12 @@ public sealed class MeshServiceTests : IDisposable
     async Task SignIn()
     {
         await mesh.SignIn();
+        Assert.Equal("signing-in", mesh.Status!.State);
+        Assert.NotEmpty(mesh.Status.Login!.Url);
+        Assert.NotEmpty(mesh.Status.Login.Code!);
+
         using var browser = new HttpClient();
-        (await browser.GetAsync(mesh.Status!.Login!.Url)).EnsureSuccessStatusCode();
+        (await browser.GetAsync(mesh.Status.Login.Url)).EnsureSuccessStatusCode();
         WaitFor(() => mesh.Status?.State == "connected");
     }
 
@@ -57,15 +61,7 @@ public sealed class MeshServiceTests : IDisposable
         List<PeerInfo> peers = [new("p1", "laptop", "darwin/arm64", ["100.64.0.2"], true, true, "192.0.2.7:41641")];
         File.WriteAllText(Path.Combine(MeshService.StateDir, "peers.json"), JsonSerializer.Serialize(peers));
         Start();
-
-        await mesh.SignIn();
-        Assert.Equal("signing-in", mesh.Status!.State);
-        Assert.NotEmpty(mesh.Status.Login!.Url);
-        Assert.NotEmpty(mesh.Status.Login.Code!);
-
-        using var browser = new HttpClient();
-        (await browser.GetAsync(mesh.Status.Login.Url)).EnsureSuccessStatusCode();
-        WaitFor(() => mesh.Status?.State == "connected");
+        await SignIn();
         Assert.NotNull(mesh.Status!.Self);
         Assert.Equal(["laptop"], mesh.Status.Peers!.Select(p => p.Name));
         Assert.True(File.Exists(Path.Combine(MeshService.StateDir, "device.json")));
