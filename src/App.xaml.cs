@@ -121,6 +121,7 @@ public partial class App : Application
             "connecting" => "ZALROVO Mesh: connecting…",
             "disconnected" => "ZALROVO Mesh: disconnected",
             "signing-in" => "ZALROVO Mesh: waiting for sign-in",
+            "stopping" => "ZALROVO Mesh: disconnecting…",
             _ => "ZALROVO Mesh: not signed in",
         };
         // Exactly one of the toggle and sign-in items is visible at any time.

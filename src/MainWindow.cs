@@ -91,6 +91,7 @@ public sealed partial class MainWindow : Window
                 "connecting" => "Connecting…",
                 "disconnected" => "Disconnected",
                 "signing-in" => "Waiting for sign-in",
+                "stopping" => "Disconnecting…",
                 null => mesh.Problem == null ? "Starting…" : "Not running",
                 _ => "Not signed in"
             };
@@ -114,10 +115,10 @@ public sealed partial class MainWindow : Window
             if (self != null)
             {
                 SelfName.Text = self.Name;
-                SelfAddress.Text = self.Addresses.FirstOrDefault() ?? "";
+                SelfAddress.Text = self.Addresses?.FirstOrDefault() ?? "";
                 AcctName.Text = self.Name;
-                AcctV4.Text = self.Addresses.ElementAtOrDefault(0) ?? "–";
-                AcctV6.Text = self.Addresses.ElementAtOrDefault(1) ?? "–";
+                AcctV4.Text = self.Addresses?.ElementAtOrDefault(0) ?? "–";
+                AcctV6.Text = self.Addresses?.ElementAtOrDefault(1) ?? "–";
                 AcctId.Text = self.Id;
             }
 
@@ -192,7 +193,7 @@ public sealed partial class MainWindow : Window
         if (mesh.Status?.Login is { } l) MeshService.OpenUrl(l.Url);
     }
 
-    void CopySelf_Click(object sender, RoutedEventArgs e) => Copy(mesh.Status?.Self?.Addresses.FirstOrDefault());
+    void CopySelf_Click(object sender, RoutedEventArgs e) => Copy(mesh.Status?.Self?.Addresses?.FirstOrDefault());
     void CopyPeer_Click(object sender, RoutedEventArgs e) => Copy((sender as Button)?.Tag as string);
     void AddDevice_Click(object sender, RoutedEventArgs e) => mesh.OpenDashboard("/devices/add");
     void ManageDevices_Click(object sender, RoutedEventArgs e) => mesh.OpenDashboard("/devices");
