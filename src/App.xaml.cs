@@ -53,8 +53,7 @@ public partial class App : Application
     {
         // MeshService receives the UI thread's dispatcher queue, so this must run on the UI
         // thread.
-        var dq = DispatcherQueue.GetForCurrentThread();
-        mesh = new MeshService(dq);
+        mesh = new MeshService(DispatcherQueue.GetForCurrentThread());
         window = new MainWindow(mesh, Quit);
         CreateTray();
         // Subscribes before Start so the first status change already reaches the tray.
