@@ -112,8 +112,8 @@ public partial class App : Application
         if (tray == null || toggleItem == null || signInItem == null) return;
         var s = mesh?.Status;
         // The icon follows State alone, while the toggle text follows IsOn.
-        var on = s?.State == "connected";
-        tray.Icon = on ? iconOn : iconOff;
+        var connected = s?.State == "connected";
+        tray.Icon = connected ? iconOn : iconOff;
         tray.ToolTipText = s?.State switch
         {
             "connected" => $"ZALROVO Mesh: connected as {s.Self?.Name}",
